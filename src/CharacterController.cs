@@ -223,7 +223,7 @@ public class GorillaMotor : MonoBehaviour
 	private CharacterController controller;
 	private Hand left;
 	private Hand right;
-	private Transform xrOrigin;
+	internal Transform xrOrigin;
 	private Transform parent;
 	/// <summary>
 	/// Ring buffer of per-frame body velocities in parent space, paired with the frame times in

@@ -1,9 +1,15 @@
 /*
- * The BepInEx entry point: binds the settings from the config file.
+ * The BepInEx entry point: binds the settings from the config file and applies the Harmony
+ * patches that attach GorillaMotor to the local VR player, route the game's own movement through
+ * GorillaMotor.GameMove and reset the motor on teleport.
  */
+using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
+using GameNetcodeStuff;
+using HarmonyLib;
+using UnityEngine;
 
 namespace GorillaCompany;
 
@@ -55,6 +61,39 @@ public class Plugin : BaseUnityPlugin
 		ArmLength = Config.Bind("Body", "ArmLength", 1f, "Arm length for a 1.6 m player; taller players are scaled to match");
 		ViewHeight = Config.Bind("Body", "ViewHeight", 1.1f, "Eye height in game while standing, in metres");
 		BodyHeight = Config.Bind("Body", "BodyHeight", 1.2f, "Highest height of the player's collision capsule in metres");
+		new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
+		Log.LogInfo("Harmony patches applied");
 		Log.LogInfo("GorillaCompany loaded");
+	}
+}
+
+[HarmonyPatch(typeof(PlayerControllerB))]
+internal static class PlayerPatches
+{
+	// The local player gets the motor once LCVR has given it the VR rig
+	[HarmonyPatch("Update"), HarmonyPostfix]
+	private static void Attach(PlayerControllerB __instance)
+	{
+		if (__instance == StartOfRound.Instance.localPlayerController && __instance.GetComponent<GorillaMotor>() == null && GorillaMotor.HasVRRig(__instance))
+			__instance.gameObject.AddComponent<GorillaMotor>();
+	}
+
+	[HarmonyPatch("Update"), HarmonyTranspiler]
+	private static IEnumerable<CodeInstruction> RouteMovement(IEnumerable<CodeInstruction> code) => code.MethodReplacer(
+		AccessTools.Method(typeof(CharacterController), nameof(CharacterController.Move)), AccessTools.Method(typeof(GorillaMotor), nameof(GorillaMotor.GameMove)));
+
+	[HarmonyPatch(nameof(PlayerControllerB.TeleportPlayer)), HarmonyPrefix]
+	private static void Teleporting(PlayerControllerB __instance, out Vector3 __state) => __state = __instance.transform.position;
+
+	// Held hands and velocity would drag the body back across the level
+	[HarmonyPatch(nameof(PlayerControllerB.TeleportPlayer)), HarmonyPostfix]
+	private static void Teleported(PlayerControllerB __instance, Vector3 __state)
+	{
+		GorillaMotor motor = __instance.GetComponent<GorillaMotor>();
+		if (motor == null || !motor.Active)
+			return;
+		// The rig follows the body, so the hands reset at the new place
+		motor.xrOrigin.position += __instance.transform.position - __state;
+		motor.ResetState();
 	}
 }
