@@ -590,8 +590,8 @@ public class GorillaMotor : MonoBehaviour
 		// Zero lets the tiny per-frame hand pushes through.
 		controller.minMoveDistance = 0f;
 		ResetState();
-		// Only a downward game fall carries over into the new velocity.
-		velocity = new Vector3(0, Mathf.Min(0f, player.fallValue), 0f);
+		// Only a downward game fall carries over into the new velocity, as a speed under our gravity.
+		velocity = new Vector3(0, Mathf.Min(0f, player.fallValue) * Mathf.Sqrt(Plugin.Gravity.Value / VanillaGravity), 0f);
 	}
 
 	private void Deactivate()

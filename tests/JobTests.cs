@@ -213,10 +213,14 @@ public class JobTests
 		Frames(150);
 		Assert.Contains("Landing effects: fall -3", output.ToString());
 		Assert.Contains("fall damage", output.ToString());
+		// A fall the game began lands as hard under another gravity as under the game's own
+		Plugin.Gravity.Value = 9.5f;
+		host.Execute("set isClimbingLadder true", "teleport 0 10 0", "run 40", "set isClimbingLadder false", "run 150");
+		Assert.Contains("Landing effects: fall -28.5\n", output.ToString().ReplaceLineEndings("\n"));
 		Plugin.FallDamage.Value = false;
 		host.Execute("teleport 0 20 0");
 		Frames(150);
-		Assert.Equal(1, Count("Landing effects"));
+		Assert.Equal(2, Count("Landing effects"));
 	}
 
 	[Fact]
