@@ -54,10 +54,10 @@ internal static class GorillaCollision
 			Vector3 slideMovement = Vector3.ProjectOnPlane(start + movement - reached, hit.normal) * slide;
 			// The slide is only taken when a follow-up cast reports a hit; otherwise the hand
 			// stays at the first resting point.
-			if (Cast(end, radius, slideMovement, 0.995f * 0.995f, out end, out _))
+			if (Cast(end, radius, slideMovement, Precision * Precision, out end, out _))
 				return true;
 			if (Cast(slideMovement + reached, radius, start + movement - (slideMovement + reached),
-				0.995f * 0.995f * 0.995f, out end, out _))
+				Precision * Precision * Precision, out end, out _))
 				return true;
 			end = reached;
 			return true;
@@ -216,7 +216,7 @@ public class GorillaMotor : MonoBehaviour
 	/// <summary>
 	/// Until calibrated, 1.6 keeps ArmScale equal to the configured arm length.
 	/// </summary>
-	private float realHeight = 1.6f;
+	private float realHeight = ReferenceHeight;
 	private float tallerTime;
 	private float tallerLow;
 	private PlayerControllerB player;
@@ -229,8 +229,8 @@ public class GorillaMotor : MonoBehaviour
 	/// Ring buffer of per-frame body velocities in parent space, paired with the frame times in
 	/// frameTimes.
 	/// </summary>
-	private readonly Vector3[] history = new Vector3[9];
-	private readonly float[] frameTimes = new float[9];
+	private readonly Vector3[] history = new Vector3[HistorySize];
+	private readonly float[] frameTimes = new float[HistorySize];
 	private int historyIndex;
 	private Vector3 velocity;
 	/// <summary>
@@ -377,7 +377,7 @@ public class GorillaMotor : MonoBehaviour
 		bool leftNow = FinishHand(left, lastLeft, radius, leftHit, rightHit);
 		bool rightNow = FinishHand(right, lastRight, radius, rightHit, leftNow);
 
-		historyIndex = (historyIndex + 1) % 9;
+		historyIndex = (historyIndex + 1) % HistorySize;
 		history[historyIndex] = ToLocalDirection(moved) / dt;
 		frameTimes[historyIndex] = dt;
 
@@ -413,9 +413,9 @@ public class GorillaMotor : MonoBehaviour
 		int count = 0;
 		// Walks back from the newest entry until about 0.099 s is covered: 9 entries at 90 fps, 5
 		// at 45 fps. The loop runs at least once, so count is never zero.
-		while (count < 9 && total < VelocityWindow * 0.99f)
+		while (count < HistorySize && total < VelocityWindow * 0.99f)
 		{
-			int index = (historyIndex - count + 9) % 9;
+			int index = (historyIndex - count + HistorySize) % HistorySize;
 			sum += history[index];
 			total += frameTimes[index];
 			count++;
@@ -425,8 +425,8 @@ public class GorillaMotor : MonoBehaviour
 
 	private void ClearHistory()
 	{
-		Array.Clear(history, 0, 9);
-		Array.Clear(frameTimes, 0, 9);
+		Array.Clear(history, 0, HistorySize);
+		Array.Clear(frameTimes, 0, HistorySize);
 	}
 
 	// A hand slides along a surface only while the other hand holds on too
@@ -653,7 +653,7 @@ public class GorillaMotor : MonoBehaviour
 			return;
 		Quaternion rotation = Quaternion.Euler(0f, turn, 0f);
 		velocity = rotation * velocity;
-		for (int i = 0; i < 9; i++)
+		for (int i = 0; i < HistorySize; i++)
 			history[i] = rotation * history[i];
 		// Hands are reset because their held points were stored in the old facing.
 		ResetHands();
