@@ -181,7 +181,7 @@ public class GorillaMotor : MonoBehaviour
 	public static bool HasVRRig(PlayerControllerB player) => VRPlayerType != null && player.GetComponent(VRPlayerType) != null;
 
 	// While active, the game's own movement only carries external forces, plus stick input when stick walking is on
-	public static UnityEngine.CollisionFlags GameMove(CharacterController target, Vector3 motion)
+	public static CollisionFlags GameMove(CharacterController target, Vector3 motion)
 	{
 		GorillaMotor motor = target.GetComponent<GorillaMotor>();
 		if (motor == null || !motor.Active)
@@ -246,13 +246,12 @@ public class GorillaMotor : MonoBehaviour
 	{
 		player = GetComponent<PlayerControllerB>();
 		controller = player.thisController;
-		Component rig = GetComponent(VRPlayerType);
-		vrRig = rig;
-		hmd = HeadField?.GetValue(rig) as Transform;
+		vrRig = GetComponent(VRPlayerType);
+		hmd = HeadField?.GetValue(vrRig) as Transform;
 		if (hmd == null || FloorOffsetField == null)
 			Plugin.Log.LogWarning("Automatic height is not available with this LCVR version");
-		left = MakeHand(rig, "LeftHandVRTarget");
-		right = MakeHand(rig, "RightHandVRTarget");
+		left = MakeHand(vrRig, "LeftHandVRTarget");
+		right = MakeHand(vrRig, "RightHandVRTarget");
 		if (left == null || right == null)
 		{
 			Plugin.Log.LogError("Unsupported LCVR version: hand targets not found");
