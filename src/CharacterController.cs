@@ -432,9 +432,9 @@ public class GorillaMotor : MonoBehaviour
 	private bool FinishHand(Hand hand, Vector3 last, float radius, bool touching, bool otherTouching)
 	{
 		Hand other = hand == left ? right : left;
-		bool second = (touching || hand.Touching) && (otherTouching || other.Touching);
+		bool bothHands = (touching || hand.Touching) && (otherTouching || other.Touching);
 		Vector3 target = HandPosition(hand);
-		if (GorillaCollision.Sweep(last, radius, target - last, !second, out Vector3 end))
+		if (GorillaCollision.Sweep(last, radius, target - last, !bothHands, out Vector3 end))
 		{
 			hand.Last = ToLocal(end);
 			return true;
